@@ -52,7 +52,7 @@ namespace BriveRio
         public static bool Require(string productId, Player player)
         {
             if (IsActive(productId, player)) return true;
-            player?.Notify("BriveRio", $"Licence invalide: {productId}", NotificationManager.Type.Error, 5f);
+            player?.Notify("BriveRio", $"Licencia invalida: {productId}", NotificationManager.Type.Error, 5f);
             return false;
         }
 
@@ -97,9 +97,9 @@ namespace BriveRio
         /// </summary>
         public struct ServerSummary
         {
-            public long ExpUnix; // date d'expiration en secondes depuis l'époque UNIX
-            public string Last4; // 4 derniers caractères du jeton, pour l'affichage masqué
-            public bool Found;      // true si une information a bien été trouvée
+            public long ExpUnix { get; set; } // date d'expiration en secondes depuis l'époque UNIX
+            public string Last4 { get; set; } // 4 derniers caractères du jeton, pour l'affichage masqué
+            public bool Found { get; set; }      // true si une information a bien été trouvée
         }
 
         public static ServerSummary GetServerLicenseSummary(string productId)

@@ -337,9 +337,6 @@ namespace BriveRio
             base.OnPluginInit();
             ju("Alsanor: base.OnPluginInit() completado");
 
-            // SYNC AUTOMÁTICO DE MODULOS VENDOR
-            AlsanorVendorModulesSync.BootSyncOnStartup(null);
-
             // WEBHOOK ANNOUNCER
             AlsanorWebhookAnnouncer.Start();
 
@@ -379,6 +376,9 @@ namespace BriveRio
             {
                 jw("Error configurando IdProvider hook: " + gex);
             }
+
+            // SYNC AUTOMÁTICO DE MODULOS VENDOR
+            AlsanorVendorModulesSync.BootSyncOnStartup(null);
 
             // AlsanorLicenseHub
             try
@@ -692,9 +692,16 @@ namespace BriveRio
         public override void OnPlayerSpawnCharacter(Player player, NetworkConnection conn, Characters ch)
         {
             base.OnPlayerSpawnCharacter(player, conn, ch);
+            Alsanor.SDK.AlsanorGameBus.RaisePlayerSpawn(player, conn, ch);
             if (player == null || player.account == null || player.account.adminLevel < 10) return;
             player.Notify("BriveRio", "Sistema de licencias cargado.", NotificationManager.Type.Success, 6f);
             player.Notify("Alsanor", "Usa /firoxv para verificar las licencias.", NotificationManager.Type.Info, 7f);
+        }
+
+        public override void OnPlayerInput(Player player, KeyCode keyCode, bool onUI)
+        {
+            base.OnPlayerInput(player, keyCode, onUI);
+            Alsanor.SDK.AlsanorGameBus.RaisePlayerInput(player, keyCode, onUI);
         }
 
         // ==================== BANER INICIO ANSI ALSANOR (GRANDE) ====================
@@ -1096,6 +1103,7 @@ namespace BriveRio
                     CurrentVersion = null,
                     CurrentSha256 = null
                 };            
+                if (_api != null) _api.UpsertProductAsync(dto).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
@@ -1639,7 +1647,7 @@ namespace BriveRio
                     var canon = Alsanor.Security.AlsanorMachineSigner.SerializeCanonical(payload);
                     var canonBytes = Encoding.UTF8.GetBytes(canon);
                     byte[] sig = null;
-                    try { sig = Alsanor.Security.AlsanorMachineSigner.SignBody(canonBytes, signingPrivate, appendMachineTag: true); }
+                    try { sig = Alsanor.Security.AlsanorMachineSigner.SignBody(canonBytes, signingPrivate, signSha256: true); }
                     catch { }
                     var proofB64 = sig != null ? Convert.ToBase64String(sig) : "";
 
@@ -1960,7 +1968,7 @@ namespace BriveRio
                 };
 
                 var bodyJson = Alsanor.Security.AlsanorMachineSigner.SerializeCanonical(basePayload);
-                signature = Alsanor.Security.AlsanorMachineSigner.SignBody(Encoding.UTF8.GetBytes(bodyJson), kp.PrivateKey, appendMachineTag: true);
+                signature = Alsanor.Security.AlsanorMachineSigner.SignBody(Encoding.UTF8.GetBytes(bodyJson), kp.PrivateKey, signSha256: true);
 
                 var full = JObject.Parse(bodyJson);
                 full["proof"] = Convert.ToBase64String(signature ?? Array.Empty<byte>());
