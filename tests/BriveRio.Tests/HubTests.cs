@@ -97,6 +97,27 @@ public class HubTests
     }
 
     [Fact]
+    public void Panels_ProductShowsStatusKeyAndTimeLeft_VerifyButtonsRecheck()
+    {
+        var admin = NewPlayer(76561190000000018, 10, "Leo");
+        OpenProductPanel(admin, "Taller");
+        Assert.Contains("Estado: ⚪ No verificada", admin.openPanel.text);
+        Assert.Contains("Key: XXXX-XXXX-XXXX-####", admin.openPanel.text);
+        Assert.Contains("Vence en: —", admin.openPanel.text);
+
+        var mark = Mark();
+        Open(admin, "Verificar");
+        Assert.True(Until(() => admin.openPanel?.title == "BriveRio | Taller" && LogSince(mark).Contains("/api/license/check/verify/raw/TALLER")));
+
+        Click(admin, "Atrás");
+        Assert.Equal("BriveRio | Panel", admin.openPanel.title);
+        mark = Mark();
+        Open(admin, "Verificar Todas");
+        Assert.True(Until(() => admin.openPanel?.title == "BriveRio | Panel" && LogSince(mark).Contains("Verificación completada.")));
+        Assert.Contains("/api/license/check/verify/raw/VISITAS", LogSince(mark));
+    }
+
+    [Fact]
     public async Task KeyEntry_EmptyRefused_KeyCheckedAndSavedInvalid_ModuleUnloaded()
     {
         const string steam = "76561190000000015";
