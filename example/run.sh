@@ -13,6 +13,7 @@ dotnet stubs/LicenseServer/bin/Release/net10.0/LicenseServer.dll "http://127.0.0
 SERVER=$!
 trap 'kill $SERVER 2>/dev/null' EXIT
 for _ in $(seq 100); do (echo > "/dev/tcp/127.0.0.1/$PORT") 2>/dev/null && break; sleep 0.1; done
+kill -0 "$SERVER" 2>/dev/null || { echo "the licence stand-in did not start on port $PORT" >&2; exit 1; }
 
 export ALSANOR_API_KEY="${ALSANOR_API_KEY:-dev}"
 export ALSANOR_API_BASE="http://127.0.0.1:$PORT"

@@ -79,22 +79,18 @@ namespace Life.Network
     {
         private static readonly Dictionary<string, SChatCommand> _registered = new Dictionary<string, SChatCommand>(StringComparer.OrdinalIgnoreCase);
 
-        public readonly string command;
-        public readonly string description;
-        public readonly string usage;
+        private readonly string _command;
         private readonly Action<Player, string[]> _action;
 
         public SChatCommand(string command, string description, string usage, Action<Player, string[]> action)
         {
-            this.command = command;
-            this.description = description;
-            this.usage = usage;
+            _command = command;
             _action = action;
         }
 
         public void Register()
         {
-            lock (_registered) _registered[command] = this;
+            lock (_registered) _registered[_command] = this;
         }
 
         /// <summary>
