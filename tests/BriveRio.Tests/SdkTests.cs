@@ -41,8 +41,7 @@ public class SdkTests
         AlsanorSdk.WithPlayerLicense("TALLER", (pl, a) => ran = true)(p, new string[0]);
         Assert.False(ran);
         var notice = "[Notify Error -> Olga] BriveRio: Licencia invalida: TALLER";
-        var log = LogSince(mark);
-        Assert.Equal(2, (log.Length - log.Replace(notice, "").Length) / notice.Length);
+        Assert.Equal(3, LogSince(mark).Split(notice).Length);
     }
 
     [Fact]
