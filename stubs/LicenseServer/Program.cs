@@ -56,7 +56,7 @@ public static class StandIn
         var app = builder.Build();
 
         var gate = new object();
-        var products = new List<Product>(JsonSerializer.Deserialize<List<Product>>(File.ReadAllText(catalogPath), JsonSerializerOptions.Web));
+        var products = JsonSerializer.Deserialize<List<Product>>(File.ReadAllText(catalogPath), JsonSerializerOptions.Web);
         var users = new HashSet<string>();
         var records = new Dictionary<(string ServerId, string SteamId, string ProductId), LicenseRecord>();
 
